@@ -301,8 +301,7 @@ namespace KnowGodMoreWindowsSetup
         )
         {
             // Late-bound COM through dynamic, so no interop assembly is referenced.
-            Type shellType = Type.GetTypeFromProgID("WScript.Shell");
-            dynamic shell = Activator.CreateInstance(shellType);
+            dynamic shell = Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell");
             dynamic shortcut = shell.CreateShortcut(shortcutPath);
             shortcut.TargetPath = targetPath;
             shortcut.Arguments = arguments;
