@@ -14,7 +14,8 @@ $listener.Prefixes.Add($address)
 $listener.Start()
 try { Start-Process $address -ErrorAction Stop } catch { }
 
-while ($true) {
+# The loop is skipped where the listener could not start, as when the port is in use.
+while ($listener.IsListening) {
     $context = $listener.GetContext()
     $name = [Uri]::UnescapeDataString($context.Request.Url.AbsolutePath).TrimStart('/')
     if ($name -eq '') { $name = 'index.html' }
