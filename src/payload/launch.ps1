@@ -22,7 +22,7 @@ while ($listener.IsListening) {
     $file = [IO.Path]::GetFullPath((Join-Path $appDir $name))
     $response = $context.Response
     # Only files under app/ are served.
-    if ($file.StartsWith($appDir) -and (Test-Path -LiteralPath $file -PathType Leaf)) {
+    if ($file.StartsWith($appDir + [IO.Path]::DirectorySeparatorChar) -and (Test-Path -LiteralPath $file -PathType Leaf)) {
         $bytes = [IO.File]::ReadAllBytes($file)
         $type = $types[[IO.Path]::GetExtension($file).ToLowerInvariant()]
         if ($type) { $response.ContentType = $type } else { $response.ContentType = 'application/octet-stream' }

@@ -20,7 +20,7 @@ namespace WScriptShell
     {
         private readonly string path;
 
-        public Shortcut(string path)
+        internal Shortcut(string path)
         {
             this.path = path;
         }

@@ -68,12 +68,11 @@ namespace KnowGodMoreWindowsSetup.Tests
         }
 
         /// <summary>The status code of a GET, or 0 when nothing answers.</summary>
-        public static int Status(string url, out byte[] body)
+        public static int Status(string url)
         {
-            body = null;
             try
             {
-                body = new WebClient().DownloadData(url);
+                new WebClient().DownloadData(url);
                 return 200;
             }
             catch (WebException ex)
@@ -85,12 +84,11 @@ namespace KnowGodMoreWindowsSetup.Tests
 
         public static byte[] WaitForApp()
         {
-            byte[] body = null;
-            for (int i = 0; i < 120 && Status(Address, out body) == 0; i++)
+            for (int i = 0; i < 120 && Status(Address) == 0; i++)
             {
                 Thread.Sleep(500);
             }
-            return body;
+            return new WebClient().DownloadData(Address);
         }
 
         public static void StopLauncher(string installRoot)

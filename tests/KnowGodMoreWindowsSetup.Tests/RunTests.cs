@@ -18,16 +18,14 @@ namespace KnowGodMoreWindowsSetup.Tests
             try
             {
                 Assert.Equal(File.ReadAllBytes(Path.Combine(root, "app", "index.html")), Helpers.WaitForApp());
-                byte[] body;
-                Assert.Equal(404, Helpers.Status(Helpers.Address + "missing.html", out body));
+                Assert.Equal(404, Helpers.Status(Helpers.Address + "missing.html"));
             }
             finally
             {
                 Helpers.StopLauncher(root);
             }
             Assert.True(shell.WaitForExit(10000));
-            byte[] none;
-            Assert.Equal(0, Helpers.Status(Helpers.Address, out none));
+            Assert.Equal(0, Helpers.Status(Helpers.Address));
         }
 
         [Fact]
