@@ -62,8 +62,8 @@ namespace KnowGodMoreWindowsSetup.Tests
         public static Process StartFakePowershell(string folder)
         {
             string copy = Path.Combine(folder, "powershell");
+            // Mono's File.Copy keeps the run bit.
             File.Copy("/bin/sleep", copy);
-            Start("chmod", "+x \"" + copy + "\"").WaitForExit();
             return Start(copy, "60");
         }
 
